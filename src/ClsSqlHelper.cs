@@ -400,7 +400,7 @@ namespace HX_Update
 
         public void Dispose()
         {
-            throw new Exception("The method or operation is not implemented.");
+            CnDispose();
         }
 
         #endregion
