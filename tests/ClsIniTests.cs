@@ -23,7 +23,7 @@ namespace HX_Update.Tests
             Assert.Equal("更新2", ClsIni.ReadIni("UpDateCounts", "LastUpdateID", sFile));
             Assert.Equal("HX_UPdate", ClsIni.ReadIni("UPDATECOUNTS", "stablename", sFile));
             Assert.Equal("没有找到！", ClsIni.ReadIni("Erp", "Server", sFile));
-            Assert.Equal(2, File.ReadAllLines(Path.Combine(sDir, "UpDatePrj.ini")).Length - 1);
+            Assert.Equal(3, File.ReadAllLines(Path.Combine(sDir, "UpDatePrj.ini")).Length);
             Directory.Delete(sDir, true);
         }
     }
