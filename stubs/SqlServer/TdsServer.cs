@@ -116,7 +116,8 @@ namespace SqlServer
                             r.BaseStream.Position = r.ReadInt32();
                             int iRequest = r.ReadUInt16();
                             string sSql = iRequest == 5 ? "BEGIN" : iRequest == 7 ? "COMMIT" : "ROLLBACK";
-                            new SqliteCommand(sSql, oCn).ExecuteNonQuery();
+                            using (SqliteCommand cmd = new SqliteCommand(sSql, oCn))
+                                cmd.ExecuteNonQuery();
                             if (iRequest == 5)
                                 lTranID = Interlocked.Increment(ref lTranCount);
                             Token(w, 0xE3, t =>
