@@ -37,11 +37,11 @@ namespace HX_Update.Tests
             oSql.RunProc("delete from HX_UPdate");
         }
 
-        private void AddFile(int lItemID, string sNumber, string sName, byte[] bFile)
+        private void AddFile(int iItemID, string sNumber, string sName, byte[] bFile)
         {
             oSql.RunProcReturn("insert into HX_UPdate (FItemID, FNumber, FName, FFile) values (@FItemID, @FNumber, @FName, @FFile)", new SqlParameter[]
             {
-                oSql.MakeInParam("@FItemID", SqlDbType.Int, 0, lItemID),
+                oSql.MakeInParam("@FItemID", SqlDbType.Int, 0, iItemID),
                 oSql.MakeInParam("@FNumber", SqlDbType.NVarChar, 50, sNumber),
                 oSql.MakeInParam("@FName", SqlDbType.NVarChar, 255, sName),
                 oSql.MakeInParam("@FFile", SqlDbType.VarBinary, 0, bFile)

@@ -22,11 +22,9 @@ static char *fix_path(const char *sPath)
 }
 
 /* 读出整个文件，末尾补 '\0'；没有文件返回 NULL */
-static char *read_all(const char *sPath)
+static char *read_all(const char *sFile)
 {
-    char *sFile = fix_path(sPath);
     FILE *f = fopen(sFile, "rb");
-    free(sFile);
     if (!f)
         return NULL;
     fseek(f, 0, SEEK_END);
@@ -96,7 +94,9 @@ static int find_key(char *s, const char *section, const char *key, char **pLine,
 uint32_t GetPrivateProfileString(const char *section, const char *key, const char *def,
                                  char *retVal, uint32_t size, const char *filePath)
 {
-    char *s = read_all(filePath);
+    char *sFile = fix_path(filePath);
+    char *s = read_all(sFile);
+    free(sFile);
     char *pLine, *pLineEnd, *pInsert;
     const char *value = def ? def : "";
     size_t n = strlen(value);
@@ -125,13 +125,13 @@ uint32_t GetPrivateProfileString(const char *section, const char *key, const cha
 
 int64_t WritePrivateProfileString(const char *section, const char *key, const char *val, const char *filePath)
 {
-    char *s = read_all(filePath);
+    char *sFile = fix_path(filePath);
+    char *s = read_all(sFile);
     if (!s)
         s = strdup("");
     char *pLine, *pLineEnd, *pInsert;
     const char *value;
     size_t n;
-    char *sFile = fix_path(filePath);
     FILE *f = fopen(sFile, "wb");
     free(sFile);
     if (!f)
