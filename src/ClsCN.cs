@@ -27,6 +27,7 @@ namespace HX_Update
             ClsPub.AccName = sItems[1];
             System.Data.SqlClient.SqlParameter[] prams = new System.Data.SqlClient.SqlParameter[] { oBrt.MakeInParam("@number", System.Data.SqlDbType.NVarChar, 0, sItems[0]) };
             System.Data.DataSet ds = oBrt.RunProcReturn("select databasesname from hdsystem_databases where number=@number", prams, "hdsystem_databases");
+            oBrt.Dispose();
             if (ds.Tables[0].Rows.Count > 0)
                 return  ds.Tables[0].Rows[0]["databasesname"].ToString();
             else

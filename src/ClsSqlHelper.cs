@@ -67,6 +67,7 @@ namespace HX_Update
             try
             {
                 Cn.Open();
+                Cn.Close();
                 return true;
             }
             catch (Exception e)
@@ -353,6 +354,7 @@ namespace HX_Update
 
                     SqlCommand cmd;
                     cmd = new SqlCommand(procName, MainCn);
+                    cmd.Transaction = MainTran;
 
                     cmd.Parameters.AddWithValue("@FileList", FileList);
 
@@ -385,6 +387,7 @@ namespace HX_Update
                 try
                 {
                     SqlCommand cmd = new SqlCommand(sSQL, MainCn);
+                    cmd.Transaction = MainTran;
                     SqlDataReader re = cmd.ExecuteReader();
                     return re;
                 }
