@@ -14,7 +14,6 @@ namespace HX_Update
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             ClsPub.AppPath = Environment.CurrentDirectory;
-            ClsPub.AppPath = Environment.CurrentDirectory;
             Application.Run(new Form1());
         }
     }
