@@ -11,7 +11,6 @@ namespace HX_Update
         public ClsCNmaster()
             : base()
         {
-            ClsIni oIni = new ClsIni();
             sServer = ClsIni.ReadIni("Erp", "Server", ClsPub.AppPath + "\\HXErp.ini");
             sDataBase = "master";
             sUser = ClsIni.ReadIni("Erp", "UserName", ClsPub.AppPath + "\\HXErp.ini");

@@ -32,7 +32,7 @@ namespace HX_Update
         public static string ReadIni(string section, string key, string FileName)
         {
             StringBuilder str = new StringBuilder(255);
-            int result = GetPrivateProfileString(section, key, "没有找到！", str, 255, FileName);
+            GetPrivateProfileString(section, key, "没有找到！", str, 255, FileName);
             return str.ToString();
         }
     }

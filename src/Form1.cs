@@ -18,7 +18,6 @@ namespace HX_Update
         public Form1()
         {
             InitializeComponent();
-            ClsIni oIni = new ClsIni();
 
             sServer = ClsIni.ReadIni("Erp", "Server", ClsPub.AppPath + "\\HXErp.ini");
             sDataBase = "master";
@@ -45,7 +44,6 @@ namespace HX_Update
             string sNewLastID = "0";
             string sTablename = "";
 
-            ClsIni oIni = new ClsIni();
             sTablename = ClsIni.ReadIni("UpDateCounts", "sTableName", ClsPub.AppPath + "\\UpDatePrj.ini");
             if (sTablename == "没有找到！" || sTablename == "") sTablename = "HX_UPdate";
 
