@@ -89,9 +89,9 @@ namespace HX_Update
             return sFull.StartsWith(sBase, StringComparison.OrdinalIgnoreCase);
         }
 
-        private void UpDateExe(long sHItemID, string sFileName, string sTablename)
+        private void UpDateExe(long lItemID, string sFileName, string sTablename)
         {
-            oFile.Get_File("select FFile from " + sTablename + " Where FItemID=" + sHItemID.ToString() + " and FFile is not null ", "FFile", sFileName);
+            oFile.Get_File("select FFile from " + sTablename + " Where FItemID=" + lItemID.ToString() + " and FFile is not null ", "FFile", sFileName);
         }
     }
 }
