@@ -27,12 +27,12 @@ namespace HX_Update.Tests
         }
     }
 
-    public class JobTests : IClassFixture<DbFixture>
+    public class DbTests : IClassFixture<DbFixture>
     {
         private ClsSqlHelper oSql = new ClsSqlHelper();
         private string sPrj = ClsPub.AppPath + "\\UpDatePrj.ini";
 
-        public JobTests(DbFixture oFixture)
+        public DbTests(DbFixture oFixture)
         {
             oSql.RunProc("delete from HX_UPdate");
         }
